@@ -1,0 +1,26 @@
+/*
+ * Event argument types that carry a received byte array or a connection flag; each value is fixed
+ * by the constructor and read-only to handlers.
+ */
+using System;
+
+namespace Selvera.Spectro.BLECommunicator
+{
+    class DataAvaialableEventArgs : EventArgs
+    {
+        public byte[] Data { get; private set; }
+        public DataAvaialableEventArgs(byte[] data)
+        {
+            Data = data;
+        }
+    }
+    class ConnectionStatusChangedEventArgs : EventArgs
+    {
+        public bool IsConnected { get; private set; }
+
+        public ConnectionStatusChangedEventArgs(bool isconnected)
+        {
+            IsConnected = isconnected;
+        }
+    }
+}
