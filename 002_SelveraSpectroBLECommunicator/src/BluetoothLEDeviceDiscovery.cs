@@ -49,6 +49,23 @@ namespace Selvera.Spectro.BLECommunicator
         {
         }
 
+        public BluetoothLEDeviceDiscovery(string filter)
+        {
+            this.filter = filter;
+            BluetoothLEDevices = new SortedObservableCollection<DiscoveredBluetoothLEDevice>(new DiscoveredBluetoothLEDevice.RSSIComparer());
+            BluetoothLEDevices.CollectionChanged += eh;
+            unusedDevices = new List<DeviceInformation>();
+
+            // The properties that DiscoveredBluetoothLEDevice reads.
+            string[] requestedProperties = { "System.Devices.Aep.Bluetooth.LastSeenTime", "System.Devices.Aep.SignalStrength", "System.Devices.Aep.Bluetooth.Le.IsConnectable", "System.Devices.Aep.IsConnected" };
+            deviceWatcher = DeviceInformation.CreateWatcher(BTLEDeviceWatcherAQSString, requestedProperties, DeviceInformationKind.AssociationEndpoint);
+            deviceWatcher.Added += DeviceWatcher_Added;
+            deviceWatcher.Updated += DeviceWatcher_Updated;
+            deviceWatcher.Removed += DeviceWatcher_Removed;
+            deviceWatcher.EnumerationCompleted += DeviceWatcher_EnumerationCompleted;
+            deviceWatcher.Stopped += DeviceWatcher_Stopped;
+        }
+
         /// <summary>
         /// Starts with an empty handler so that it can be raised without a null check.
         /// </summary>

@@ -19,6 +19,7 @@ namespace Selvera.Spectro.BLECommunicator
         }
         public static void Print(string message)
         {
+            System.Diagnostics.Debug.WriteLine(message);
         }
 
         /// <summary>
