@@ -40,7 +40,7 @@ namespace Selvera.Spectro.BLECommunicator
                 //Auto Reconnect Policy Here
                 if (NeedAutoReconnectSupport && IsAutoReconnectAvailable)
                 {
-                    if (!_communicator.IsAvailable())
+                    if (!_communicator.IsAvailable() && _connectionStatus == eDeviceConnectionStatus.NotAvailable)
                     {
                         if (!e.IsEnumerating)
                         {

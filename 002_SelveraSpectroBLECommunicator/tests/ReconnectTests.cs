@@ -1,0 +1,84 @@
+using System.Collections.Concurrent;
+using System.Text;
+using Windows.Devices.Bluetooth;
+using Xunit;
+using static Selvera.Spectro.BLECommunicator.Tests.World;
+
+namespace Selvera.Spectro.BLECommunicator.Tests
+{
+    public class ReconnectTests
+    {
+        static BlockingCollection<eDeviceConnectionStatus> Statuses(SpectroCommunicator spectro)
+        {
+            var statuses = new BlockingCollection<eDeviceConnectionStatus>();
+            spectro.DeviceConnectionStatusChanged += (sender, status) => statuses.Add(status);
+            return statuses;
+        }
+
+        static eDeviceConnectionStatus? Next(BlockingCollection<eDeviceConnectionStatus> statuses, int milliseconds = 5000)
+        {
+            eDeviceConnectionStatus status;
+            return statuses.TryTake(out status, milliseconds) ? status : (eDeviceConnectionStatus?)null;
+        }
+
+        [Fact]
+        public void ALostLink_RaisesNotAvailable_ThenConnectedOnceDiscoverySeesTheInstrumentAgain()
+        {
+            using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(E02)))
+            {
+                var statuses = Statuses(spectro);
+                Assert.True(spectro.ConnectAsync().Result);
+
+                Peripherals.DropLink(E02);
+
+                Assert.Equal(eDeviceConnectionStatus.NotAvailable, Next(statuses));
+                Assert.Equal(eDeviceConnectionStatus.Connected, Next(statuses));
+                Assert.Equal(eDeviceConnectionStatus.Connected, spectro.ConnectionStatus);
+                Assert.True(spectro.WriteCommandAsync(Encoding.ASCII.GetBytes("AGAIN")).Result);
+                Assert.Equal("AGAIN", Encoding.ASCII.GetString(spectro.ReadResponseAsync(5, 2000).Result.Item2));
+            }
+        }
+
+        [Fact]
+        public void ALostLink_RaisesDisconnectedAndStaysSo_WithoutAutoReconnect()
+        {
+            using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(N03)))
+            {
+                spectro.NeedAutoReconnectSupport = false;
+                var statuses = Statuses(spectro);
+                Assert.True(spectro.ConnectAsync().Result);
+
+                Peripherals.DropLink(N03);
+
+                Assert.Equal(eDeviceConnectionStatus.Disconnected, Next(statuses));
+                Assert.Null(Next(statuses, 1500));
+                Assert.Equal(eDeviceConnectionStatus.Disconnected, spectro.ConnectionStatus);
+            }
+        }
+
+        [Fact]
+        public void Disconnect_DuringAReconnect_StopsItsDiscovery()
+        {
+            const string id = "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-f0:08:d1:6c:12:09";
+            const string line = id + ", _DC_SPECTRO-E09, ESP32C, -50, true, false";
+            Peripherals.BringIntoRange(line);
+            var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id));
+            var statuses = Statuses(spectro);
+            Assert.True(spectro.ConnectAsync().Result);
+            Peripherals.TakeAway(id);
+            Assert.Equal(eDeviceConnectionStatus.NotAvailable, Next(statuses));
+
+            Assert.True(spectro.Disconnect());
+            Peripherals.BringIntoRange(line);
+            try
+            {
+                Assert.Null(Next(statuses, 1500));
+                Assert.Equal(eDeviceConnectionStatus.Disconnected, spectro.ConnectionStatus);
+            }
+            finally
+            {
+                Peripherals.TakeAway(id);
+            }
+        }
+    }
+}
