@@ -34,7 +34,7 @@ namespace Selvera.Spectro.BLECommunicator.UnmanagedAccess
                     {
                         _discovery.StopEnumeration();
                     }
-                    if (e.IsEnumerating)
+                    if (e.IsEnumerating && EnumeratedDevices.Count >= MaxDevicesToFound)
                     {
                         enumerationComplete.Set();
                     }
