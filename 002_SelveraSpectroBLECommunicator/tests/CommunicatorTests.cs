@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Xunit;
 using static Selvera.Spectro.BLECommunicator.Tests.World;
@@ -14,11 +15,11 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         [InlineData(E02)]
         [InlineData(N03)]
         [InlineData(P01)]
-        public void ConnectAsync_ConnectsOnEachChip(string id)
+        public async Task ConnectAsync_ConnectsOnEachChip(string id)
         {
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id)))
             {
-                Assert.True(spectro.ConnectAsync().Result);
+                Assert.True(await spectro.ConnectAsync());
 
                 Assert.Equal(eDeviceConnectionStatus.Connected, spectro.ConnectionStatus);
                 Assert.Equal(id, spectro.DeviceInfo.DeviceId);
@@ -26,7 +27,7 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         }
 
         [Fact]
-        public void ConnectAsync_SetsBrspModeOnThePanasonicChipAndUnpairsAPairedInstrument()
+        public async Task ConnectAsync_SetsBrspModeOnThePanasonicChipAndUnpairsAPairedInstrument()
         {
             const string id = "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-c8:fd:19:0a:41:08";
             Peripherals.BringIntoRange(id + ", _DC_SPECTRO-P08, PANASONIC, -50, true, true");
@@ -34,11 +35,11 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             {
                 using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id)))
                 {
-                    Assert.True(spectro.ConnectAsync().Result);
+                    Assert.True(await spectro.ConnectAsync());
                 }
 
                 Assert.Equal(new byte[] { 1 }, ReadCharacteristic(id, BLEConfig.chipBLEGuids[BLEConfig.BLECHIP.PANASONIC].BRSP_MODE_UUID));
-                Assert.False(BluetoothLEDevice.FromIdAsync(id).AsTask().Result.DeviceInformation.Pairing.IsPaired);
+                Assert.False((await BluetoothLEDevice.FromIdAsync(id).AsTask()).DeviceInformation.Pairing.IsPaired);
             }
             finally
             {
@@ -49,45 +50,45 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         [Theory]
         [InlineData("BluetoothLE#BluetoothLE00:1a:7d:da:71:13-00:00:00:00:00:00")]
         [InlineData(P04)]
-        public void ConnectAsync_FailsOnAnUnknownOrNotConnectableInstrument(string id)
+        public async Task ConnectAsync_FailsOnAnUnknownOrNotConnectableInstrument(string id)
         {
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id)))
             {
-                Assert.False(spectro.ConnectAsync().Result);
+                Assert.False(await spectro.ConnectAsync());
 
                 Assert.Equal(eDeviceConnectionStatus.Disconnected, spectro.ConnectionStatus);
-                Assert.False(spectro.WriteCommandAsync(new byte[] { 1 }).Result);
+                Assert.False(await spectro.WriteCommandAsync(new byte[] { 1 }));
             }
         }
 
         [Theory]
         [InlineData(P01, 45)]
         [InlineData(E02, 300)]
-        public void WriteCommandAsync_SplitsTheCommandByTheChipsPayloadAndItArrivesWhole(string id, int length)
+        public async Task WriteCommandAsync_SplitsTheCommandByTheChipsPayloadAndItArrivesWhole(string id, int length)
         {
             var command = Enumerable.Range(0, length).Select(i => (byte)i).ToArray();
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id)))
             {
-                Assert.True(spectro.ConnectAsync().Result);
+                Assert.True(await spectro.ConnectAsync());
 
-                Assert.True(spectro.WriteCommandAsync(command).Result);
+                Assert.True(await spectro.WriteCommandAsync(command));
 
-                var reply = spectro.ReadResponseAsync(length, 2000).Result;
+                var reply = await spectro.ReadResponseAsync(length, 2000);
                 Assert.True(reply.Item1);
                 Assert.Equal(command, reply.Item2);
             }
         }
 
         [Fact]
-        public void ReadResponseAsync_TakesTheExactLength_AndGivesFalseWithFewerBytesAtTheTimeout()
+        public async Task ReadResponseAsync_TakesTheExactLength_AndGivesFalseWithFewerBytesAtTheTimeout()
         {
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(N03)))
             {
-                Assert.True(spectro.ConnectAsync().Result);
-                Assert.True(spectro.WriteCommandAsync(Encoding.ASCII.GetBytes("ABCDEFGH")).Result);
+                Assert.True(await spectro.ConnectAsync());
+                Assert.True(await spectro.WriteCommandAsync(Encoding.ASCII.GetBytes("ABCDEFGH")));
 
-                var first = spectro.ReadResponseAsync(5, 2000).Result;
-                var rest = spectro.ReadResponseAsync(5, 300).Result;
+                var first = await spectro.ReadResponseAsync(5, 2000);
+                var rest = await spectro.ReadResponseAsync(5, 300);
 
                 Assert.True(first.Item1);
                 Assert.Equal("ABCDE", Encoding.ASCII.GetString(first.Item2));
@@ -97,36 +98,36 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         }
 
         [Fact]
-        public void SetDelayInMilliSeconds_SpacesAWriteAfterIncomingData()
+        public async Task SetDelayInMilliSeconds_SpacesAWriteAfterIncomingData()
         {
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(E02)))
             {
                 Assert.False(spectro.SetDelayInMilliSeconds(300));
-                Assert.True(spectro.ConnectAsync().Result);
+                Assert.True(await spectro.ConnectAsync());
                 Assert.True(spectro.SetDelayInMilliSeconds(300));
-                Assert.True(spectro.WriteCommandAsync(new byte[] { 1 }).Result);
-                Assert.True(spectro.ReadResponseAsync(1, 2000).Result.Item1);
+                Assert.True(await spectro.WriteCommandAsync(new byte[] { 1 }));
+                Assert.True((await spectro.ReadResponseAsync(1, 2000)).Item1);
 
                 var watch = Stopwatch.StartNew();
-                Assert.True(spectro.WriteCommandAsync(new byte[] { 2 }).Result);
+                Assert.True(await spectro.WriteCommandAsync(new byte[] { 2 }));
 
                 Assert.InRange(watch.ElapsedMilliseconds, 250, 2000);
             }
         }
 
         [Fact]
-        public void Disconnect_ReleasesTheLinkAndRefusesWritesAndReads()
+        public async Task Disconnect_ReleasesTheLinkAndRefusesWritesAndReads()
         {
             var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(P01));
-            Assert.True(spectro.ConnectAsync().Result);
+            Assert.True(await spectro.ConnectAsync());
 
             Assert.True(spectro.Disconnect());
 
             Assert.Equal(eDeviceConnectionStatus.Disconnected, spectro.ConnectionStatus);
-            Assert.False(spectro.WriteCommandAsync(new byte[] { 1 }).Result);
-            Assert.False(spectro.ReadResponseAsync(1, 100).Result.Item1);
-            Assert.False((bool)BluetoothLEDevice.FromIdAsync(P01).AsTask().Result.DeviceInformation.Properties["System.Devices.Aep.IsConnected"]);
-            Assert.True(spectro.ConnectAsync().Result);
+            Assert.False(await spectro.WriteCommandAsync(new byte[] { 1 }));
+            Assert.False((await spectro.ReadResponseAsync(1, 100)).Item1);
+            Assert.False((bool)(await BluetoothLEDevice.FromIdAsync(P01).AsTask()).DeviceInformation.Properties["System.Devices.Aep.IsConnected"]);
+            Assert.True(await spectro.ConnectAsync());
             spectro.Dispose();
             Assert.Equal(eDeviceConnectionStatus.Disconnected, spectro.ConnectionStatus);
         }

@@ -1,3 +1,4 @@
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Selvera.Spectro.BLECommunicator.Tests
@@ -27,9 +28,9 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         }
 
         [Fact]
-        public void PlatformSupportHelper_FindsBluetoothLowEnergy()
+        public async Task PlatformSupportHelper_FindsBluetoothLowEnergy()
         {
-            Assert.True(PlatformSupportHelper.IsBluetoothLowEnergySupported().Result);
+            Assert.True(await PlatformSupportHelper.IsBluetoothLowEnergySupported());
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Text;
+using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Xunit;
 using static Selvera.Spectro.BLECommunicator.Tests.World;
@@ -22,31 +23,31 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         }
 
         [Fact]
-        public void ALostLink_RaisesNotAvailable_ThenConnectedOnceDiscoverySeesTheInstrumentAgain()
+        public async Task ALostLink_RaisesNotAvailable_ThenConnectedOnceDiscoverySeesTheInstrumentAgain()
         {
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(E02)))
             {
                 var statuses = Statuses(spectro);
-                Assert.True(spectro.ConnectAsync().Result);
+                Assert.True(await spectro.ConnectAsync());
 
                 Peripherals.DropLink(E02);
 
                 Assert.Equal(eDeviceConnectionStatus.NotAvailable, Next(statuses));
                 Assert.Equal(eDeviceConnectionStatus.Connected, Next(statuses));
                 Assert.Equal(eDeviceConnectionStatus.Connected, spectro.ConnectionStatus);
-                Assert.True(spectro.WriteCommandAsync(Encoding.ASCII.GetBytes("AGAIN")).Result);
-                Assert.Equal("AGAIN", Encoding.ASCII.GetString(spectro.ReadResponseAsync(5, 2000).Result.Item2));
+                Assert.True(await spectro.WriteCommandAsync(Encoding.ASCII.GetBytes("AGAIN")));
+                Assert.Equal("AGAIN", Encoding.ASCII.GetString((await spectro.ReadResponseAsync(5, 2000)).Item2));
             }
         }
 
         [Fact]
-        public void ALostLink_RaisesDisconnectedAndStaysSo_WithoutAutoReconnect()
+        public async Task ALostLink_RaisesDisconnectedAndStaysSo_WithoutAutoReconnect()
         {
             using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(N03)))
             {
                 spectro.NeedAutoReconnectSupport = false;
                 var statuses = Statuses(spectro);
-                Assert.True(spectro.ConnectAsync().Result);
+                Assert.True(await spectro.ConnectAsync());
 
                 Peripherals.DropLink(N03);
 
@@ -57,14 +58,14 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         }
 
         [Fact]
-        public void Disconnect_DuringAReconnect_StopsItsDiscovery()
+        public async Task Disconnect_DuringAReconnect_StopsItsDiscovery()
         {
             const string id = "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-f0:08:d1:6c:12:09";
             const string line = id + ", _DC_SPECTRO-E09, ESP32C, -50, true, false";
             Peripherals.BringIntoRange(line);
             var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id));
             var statuses = Statuses(spectro);
-            Assert.True(spectro.ConnectAsync().Result);
+            Assert.True(await spectro.ConnectAsync());
             Peripherals.TakeAway(id);
             Assert.Equal(eDeviceConnectionStatus.NotAvailable, Next(statuses));
 

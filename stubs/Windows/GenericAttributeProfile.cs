@@ -14,14 +14,14 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
     public enum GattCommunicationStatus { Success, Unreachable, ProtocolError }
 
-    public enum GattOpenStatus { Unspecified, Success, AlreadyOpened }
+    public enum GattOpenStatus { Success, AlreadyOpened }
 
-    public enum GattSharingMode { Unspecified, Exclusive, SharedReadOnly, SharedReadAndWrite }
+    public enum GattSharingMode { SharedReadAndWrite }
 
     public enum GattSessionStatus { Closed, Active, Lost }
 
     [Flags]
-    public enum GattCharacteristicProperties { None = 0, Read = 2, Write = 8, Notify = 16, Indicate = 32 }
+    public enum GattCharacteristicProperties { Read = 2, Write = 8, Notify = 16, Indicate = 32 }
 
     public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify, Indicate }
 

@@ -7,11 +7,11 @@ using Windows.Foundation;
 
 namespace Windows.Devices.Radios
 {
-    public enum RadioAccessStatus { Unspecified, Allowed }
+    public enum RadioAccessStatus { Allowed }
 
-    public enum RadioKind { Other, Bluetooth }
+    public enum RadioKind { Bluetooth }
 
-    public enum RadioState { Unknown, On, Off }
+    public enum RadioState { On, Off }
 
     public class Radio
     {
