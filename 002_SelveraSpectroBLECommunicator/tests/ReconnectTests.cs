@@ -16,12 +16,6 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             return statuses;
         }
 
-        static eDeviceConnectionStatus? Next(BlockingCollection<eDeviceConnectionStatus> statuses, int milliseconds = 5000)
-        {
-            eDeviceConnectionStatus status;
-            return statuses.TryTake(out status, milliseconds) ? status : (eDeviceConnectionStatus?)null;
-        }
-
         [Fact]
         public async Task ALostLink_RaisesNotAvailable_ThenConnectedOnceDiscoverySeesTheInstrumentAgain()
         {

@@ -133,12 +133,6 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             return heard;
         }
 
-        static string Take(BlockingCollection<eDeviceConnectionStatus> heard)
-        {
-            eDeviceConnectionStatus status;
-            return heard.TryTake(out status, 5000) ? status.ToString() : "nothing";
-        }
-
         [Fact]
         public void OpenConnection_WritesAndReadsOnAnEnumeratedDevice_AndReportsALostLink()
         {
@@ -167,8 +161,8 @@ namespace Selvera.Spectro.BLECommunicator.Tests
                 Assert.Equal("XYZ", Encoding.ASCII.GetString(available, 0, 3));
 
                 Peripherals.DropLink(N03);
-                Assert.Equal("NotAvailable", Take(heard));
-                Assert.Equal("Connected", Take(heard));
+                Assert.Equal(eDeviceConnectionStatus.NotAvailable, Next(heard));
+                Assert.Equal(eDeviceConnectionStatus.Connected, Next(heard));
                 Assert.Equal(eDeviceConnectionStatus.Connected, Native.GetConnectionStatus());
             }
             finally
@@ -211,8 +205,8 @@ namespace Selvera.Spectro.BLECommunicator.Tests
                 Assert.Equal("XYZ", Encoding.ASCII.GetString(available, 0, 3));
 
                 Peripherals.DropLink(E02);
-                Assert.Equal("NotAvailable", Take(heard));
-                Assert.Equal("Connected", Take(heard));
+                Assert.Equal(eDeviceConnectionStatus.NotAvailable, Next(heard));
+                Assert.Equal(eDeviceConnectionStatus.Connected, Next(heard));
                 Assert.Equal(eDeviceConnectionStatus.Connected, NativeEx.GetConnectionStatusEx());
             }
             finally

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 using Selvera.Spectro.BLECommunicator;
@@ -24,6 +25,15 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         internal static DeviceInfo Device(string id)
         {
             return new DeviceInfo("", id, 0);
+        }
+
+        /// <summary>
+        /// The next connection status heard, or null when none comes in time.
+        /// </summary>
+        internal static eDeviceConnectionStatus? Next(BlockingCollection<eDeviceConnectionStatus> statuses, int milliseconds = 5000)
+        {
+            eDeviceConnectionStatus status;
+            return statuses.TryTake(out status, milliseconds) ? status : (eDeviceConnectionStatus?)null;
         }
 
         /// <summary>
