@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Selvera.Spectro.BLECommunicator.UnmanagedAccess;
 using Windows.Devices.Bluetooth;
+using Windows.Devices.Enumeration;
 using Xunit;
 using static Selvera.Spectro.BLECommunicator.Tests.World;
 using Native = Selvera.Spectro.BLECommunicator.UnmanagedAccess.UnmanagedAccess;
@@ -47,6 +49,19 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             return last.Item1;
         }
 
+        /// <summary>
+        /// FindBLEDevicesEx, then waits until it has stopped its shared discovery, which it leaves
+        /// stopping, so that the next call can start it again.
+        /// </summary>
+        static int FindEx(int expectedNumberOfDevices)
+        {
+            var found = NativeEx.FindBLEDevicesEx(expectedNumberOfDevices, 5000);
+            var discovery = typeof(NativeEx).GetField("_discovery", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var watcher = (DeviceWatcher)typeof(BluetoothLEDeviceDiscovery).GetField("deviceWatcher", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(discovery);
+            Assert.True(SpinWait.SpinUntil(() => watcher.Status == DeviceWatcherStatus.Stopped, 5000));
+            return found;
+        }
+
         static EnumeratedDevice Enumerated(string name)
         {
             var devices = Slots(Enumerate());
@@ -75,7 +90,7 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             {
                 try
                 {
-                    Assert.Equal(4, NativeEx.FindBLEDevicesEx(4, 5000));
+                    Assert.Equal(4, FindEx(4));
 
                     var devices = Slots(4);
                     Assert.Equal(4, NativeEx.GetEnumeratedDevicesEx(4, devices));
@@ -84,7 +99,6 @@ namespace Selvera.Spectro.BLECommunicator.Tests
                 }
                 finally
                 {
-                    Thread.Sleep(200);
                     Peripherals.TakeAway(id);
                 }
             }
@@ -98,7 +112,7 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             try
             {
                 Assert.Equal(4, Enumerate());
-                Assert.Equal(4, NativeEx.FindBLEDevicesEx(4, 5000));
+                Assert.Equal(4, FindEx(4));
                 var devices = Slots(4);
                 var devicesEx = Slots(4);
                 Assert.Equal(4, Native.GetEnumeratedDevices(4, devices));
@@ -178,7 +192,7 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         {
             Assert.Equal(eDeviceConnectionStatus.NotAvailable, NativeEx.GetConnectionStatusEx());
             Assert.False(NativeEx.WriteCommandEx(1, new byte[] { 1 }));
-            Assert.Equal(3, NativeEx.FindBLEDevicesEx(3, 5000));
+            Assert.Equal(3, FindEx(3));
             var devices = Slots(1);
             NativeEx.GetEnumeratedDevicesEx(1, devices);
             var device = devices[0];
