@@ -14,7 +14,7 @@ namespace Selvera.Spectro.BLECommunicator
                 if (criterion(line) && items.Count() > 0)
                 {
                     yield return items;
-                    items.Clear();
+                    items = new List<T>();
                 }
                 items.Add(line);
             }

@@ -114,8 +114,8 @@ namespace Selvera.Spectro.BLECommunicator
                         return Cleanup(false);
                     }
                     // Uses uncached GATT reads only when the device-information property exists
-                    // and is true. If the key is absent or false, Cached mode is used.
-                    bool isConnectable = _device.DeviceInformation.Properties.Keys.Contains("System.Devices.Aep.Bluetooth.Le.IsConnectable") && (bool)_device.DeviceInformation.Properties["System.Devices.Aep.Bluetooth.Le.IsConnectable"];
+                    // and is true. If the key is absent, null or false, Cached mode is used.
+                    bool isConnectable = _device.DeviceInformation.Properties.Keys.Contains("System.Devices.Aep.Bluetooth.Le.IsConnectable") && (bool?)_device.DeviceInformation.Properties["System.Devices.Aep.Bluetooth.Le.IsConnectable"] == true;
                     var cacheMode = isConnectable ? BluetoothCacheMode.Uncached : BluetoothCacheMode.Cached;
 
                     var deviceServiceResult = await GetDeviceServiceAsync(cacheMode).ConfigureAwait(false);
@@ -159,7 +159,7 @@ namespace Selvera.Spectro.BLECommunicator
                     {
                         return Cleanup(false);
                     }
-                    _rx = _result.Characteristics.Where(ch => object.Equals(ch.Uuid, BLEConfig.RxGuid())).First();
+                    _rx = _result.Characteristics.Where(ch => object.Equals(ch.Uuid, BLEConfig.RxGuid())).FirstOrDefault();
                     if (_rx == null)
                     {
                         return Cleanup(false);
@@ -173,9 +173,9 @@ namespace Selvera.Spectro.BLECommunicator
             }
             catch (Exception error)
             {
-                // Exceptions return false directly without calling Cleanup.
+                // Exceptions release what was set up, as every other failure does.
                 Debugger.PrintWithTimeStamp("StartAsync: " + error.Message);
-                return false;
+                return Cleanup(false);
             }
         }
 
@@ -410,10 +410,13 @@ namespace Selvera.Spectro.BLECommunicator
                     return new Tuple<bool, byte[]>(false, null);
                 }
                 // Waits only when too few bytes are queued. Example: expecting 10 bytes with 4
-                // queued sets the threshold to 10 and waits up to readTimeout milliseconds.
+                // queued sets the threshold to 10 and waits up to readTimeout milliseconds. The
+                // threshold is armed and a signal left from an earlier push dropped before the
+                // count is checked, so bytes arriving in between still wake the wait.
+                _numberBytesForSynchronousRead = expectedResponseLength;
+                await ResponseDataAvailableEvent.WaitAsync(TimeSpan.Zero).ConfigureAwait(false);
                 if (_readBuffer.Count() < expectedResponseLength)
                 {
-                    _numberBytesForSynchronousRead = expectedResponseLength;
                     await ResponseDataAvailableEvent.WaitAsync(TimeSpan.FromMilliseconds(readTimeout)).ConfigureAwait(false);
                 }
                 List<byte> _readBytes = new List<byte>();
@@ -454,6 +457,8 @@ namespace Selvera.Spectro.BLECommunicator
                 }
                 ExtractDataFromBuffer();
                 _numberBytesForSynchronousRead = expectedResponseLength;
+                // Drops a signal left from an earlier push, so the wait below is for this reply.
+                await ResponseDataAvailableEvent.WaitAsync(TimeSpan.Zero).ConfigureAwait(false);
 
                 // Uses a fixed chunk size of 20 with Batch rather than BLEConfig.GetMTU(), and
                 // does not apply DelayIfNecessary.
@@ -468,12 +473,12 @@ namespace Selvera.Spectro.BLECommunicator
                     }
                 }
 
-                // The wait result is not checked. After a timeout the method still returns true
-                // with whatever bytes arrived, which may be fewer than expectedResponseLength or
-                // none.
+                // After a timeout the method returns false with whatever bytes arrived, which
+                // may be fewer than expectedResponseLength or none.
                 await ResponseDataAvailableEvent.WaitAsync(TimeSpan.FromMilliseconds(timeout)).ConfigureAwait(false);
 
-                return new Tuple<bool, byte[]>(true, ExtractDataFromBuffer());
+                var response = ExtractDataFromBuffer();
+                return new Tuple<bool, byte[]>(response.Length >= expectedResponseLength, response);
             }
             catch (Exception error)
             {

@@ -116,7 +116,17 @@ namespace Selvera.Spectro.BLECommunicator
             // one.
             if (sender == deviceWatcher)
             {
-                EnumerationChanged(this, new EnumerationChangedEventArgs(Devices, false));
+                // Under the lock, as in eh, so a late Added or Removed callback can't change the
+                // list while the snapshot is taken.
+                BluetoothLEDevicesLock.Wait();
+                try
+                {
+                    EnumerationChanged(this, new EnumerationChangedEventArgs(Devices, false));
+                }
+                finally
+                {
+                    BluetoothLEDevicesLock.Release();
+                }
             }
         }
         /// <summary>

@@ -79,7 +79,7 @@ namespace Selvera.Spectro.BLECommunicator
         public static void Time(string text, ref DateTime start)
         {
             var ts = DateTime.Now.Subtract(start);
-            Int32 totalms = ts.Seconds * 1000 + ts.Milliseconds;
+            Int32 totalms = (Int32)ts.TotalMilliseconds;
             PrintWithTimeStamp("Time: " + text + " " + totalms.ToString() + " ms");
             // start is reset to now, so consecutive calls each report the interval since the
             // previous call.

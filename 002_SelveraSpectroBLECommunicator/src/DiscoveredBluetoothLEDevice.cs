@@ -67,8 +67,8 @@ namespace Selvera.Spectro.BLECommunicator
                 RSSI = (Int32)this.DeviceInfo.Properties["System.Devices.Aep.SignalStrength"];
             // Update wether we can connect to it
             IsConnectable = 
-                ((this.DeviceInfo.Properties.Keys.Contains("System.Devices.Aep.Bluetooth.Le.IsConnectable") && (bool)this.DeviceInfo.Properties["System.Devices.Aep.Bluetooth.Le.IsConnectable"]) ||
-                (this.DeviceInfo.Properties.Keys.Contains("System.Devices.Aep.IsConnected") && (bool)this.DeviceInfo.Properties["System.Devices.Aep.IsConnected"]));
+                ((this.DeviceInfo.Properties.Keys.Contains("System.Devices.Aep.Bluetooth.Le.IsConnectable") && (bool?)this.DeviceInfo.Properties["System.Devices.Aep.Bluetooth.Le.IsConnectable"] == true) ||
+                (this.DeviceInfo.Properties.Keys.Contains("System.Devices.Aep.IsConnected") && (bool?)this.DeviceInfo.Properties["System.Devices.Aep.IsConnected"] == true));
         }
 
         #region Equality Members

@@ -43,11 +43,14 @@ namespace Selvera.Spectro.BLECommunicator
             string version = "";
             try
             {
-                var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_OperatingSystem");
-                foreach (var managementObject in searcher.Get())
+                using (var searcher = new ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_OperatingSystem"))
+                using (var managementObjects = searcher.Get())
                 {
-                    version = managementObject["Version"].ToString();
-                    managementObject.Dispose();
+                    foreach (var managementObject in managementObjects)
+                    {
+                        version = managementObject["Version"].ToString();
+                        managementObject.Dispose();
+                    }
                 }
             }catch(Exception e)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.InteropServices.WindowsRuntime;
 using System.Text;
 using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
@@ -40,6 +41,34 @@ namespace Selvera.Spectro.BLECommunicator.Tests
 
                 Assert.Equal(new byte[] { 1 }, ReadCharacteristic(id, BLEConfig.chipBLEGuids[BLEConfig.BLECHIP.PANASONIC].BRSP_MODE_UUID));
                 Assert.False((await BluetoothLEDevice.FromIdAsync(id).AsTask()).DeviceInformation.Pairing.IsPaired);
+            }
+            finally
+            {
+                Peripherals.TakeAway(id);
+            }
+        }
+
+        [Fact]
+        public async Task ConnectAsync_FailsOnAnEmptyBrspValue_AndReleasesTheLinkSoThatARetryFailsToo()
+        {
+            const string id = "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-c8:fd:19:0a:41:0a";
+            Peripherals.BringIntoRange(id + ", _DC_SPECTRO-P0A, PANASONIC, -50, true, false");
+            try
+            {
+                // Another client leaves the BRSP mode characteristic empty.
+                using (var device = await BluetoothLEDevice.FromIdAsync(id).AsTask())
+                {
+                    var service = (await device.GetGattServicesAsync(BluetoothCacheMode.Uncached).AsTask()).Services.Single();
+                    var mode = (await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask()).Characteristics.Single(c => c.Uuid == BLEConfig.chipBLEGuids[BLEConfig.BLECHIP.PANASONIC].BRSP_MODE_UUID);
+                    await mode.WriteValueAsync(new byte[0].AsBuffer()).AsTask();
+                }
+                using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id)))
+                {
+                    Assert.False(await spectro.ConnectAsync());
+                    Assert.False((bool)(await BluetoothLEDevice.FromIdAsync(id).AsTask()).DeviceInformation.Properties["System.Devices.Aep.IsConnected"]);
+                    Assert.False(await spectro.ConnectAsync());
+                    Assert.Equal(eDeviceConnectionStatus.Disconnected, spectro.ConnectionStatus);
+                }
             }
             finally
             {
@@ -94,6 +123,28 @@ namespace Selvera.Spectro.BLECommunicator.Tests
                 Assert.Equal("ABCDE", Encoding.ASCII.GetString(first.Item2));
                 Assert.False(rest.Item1);
                 Assert.Equal("FGH", Encoding.ASCII.GetString(rest.Item2));
+            }
+        }
+
+        [Fact]
+        public async Task ExecuteCommandAsync_GivesTheReply_AndFalseWhenItIsShortAtTheTimeout()
+        {
+            var communicator = new BluetoothLECommunicator(Device(N03));
+            try
+            {
+                Assert.True(await communicator.StartAsync());
+
+                var whole = await communicator.ExecuteCommandAsync(Encoding.ASCII.GetBytes("HELLO"), 5, 2000);
+                var tooShort = await communicator.ExecuteCommandAsync(Encoding.ASCII.GetBytes("HELLO"), 10, 300);
+
+                Assert.True(whole.Item1);
+                Assert.Equal("HELLO", Encoding.ASCII.GetString(whole.Item2));
+                Assert.False(tooShort.Item1);
+                Assert.Equal("HELLO", Encoding.ASCII.GetString(tooShort.Item2));
+            }
+            finally
+            {
+                communicator.Stop();
             }
         }
 

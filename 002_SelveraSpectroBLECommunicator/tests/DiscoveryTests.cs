@@ -22,21 +22,26 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         [Fact]
         public void Discovery_AppliesUpdates_TakingInAnInstrumentThatBecameConnectableAndAveragingTheSignal()
         {
+            // Its connectable flag is unknown at first: the property is there with no value.
+            const string id = "BluetoothLE#BluetoothLE00:1a:7d:da:71:13-c8:fd:19:0a:41:09";
             try
             {
                 var devices = Discover(new BluetoothLEDeviceDiscovery("SPECTRO-P0"), () =>
                 {
+                    Peripherals.BringIntoRange(id + ", _DC_SPECTRO-P09, PANASONIC, -60, , false");
                     Peripherals.SetConnectable(P04, true);
+                    Peripherals.SetConnectable(id, true);
                     Peripherals.SetSignalStrength(P01, -41);
                 });
 
-                Assert.Equal(new[] { "SPECTRO-P01", "SPECTRO-P04" }, devices.Select(d => d.Name));
+                Assert.Equal(new[] { "SPECTRO-P01", "SPECTRO-P04", "SPECTRO-P09" }, devices.Select(d => d.Name));
                 Assert.Equal(-46, devices[0].RSSI);
             }
             finally
             {
                 Peripherals.SetConnectable(P04, false);
                 Peripherals.SetSignalStrength(P01, -52);
+                Peripherals.TakeAway(id);
             }
         }
 

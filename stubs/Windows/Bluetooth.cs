@@ -63,7 +63,7 @@ namespace Windows.Devices.Bluetooth
         {
             lock (Peripherals.Sync)
             {
-                if (ConnectionStatus != BluetoothConnectionStatus.Connected && Peripherals.InRange.Contains(peripheral) && peripheral.Connectable)
+                if (ConnectionStatus != BluetoothConnectionStatus.Connected && Peripherals.InRange.Contains(peripheral) && peripheral.Connectable == true)
                 {
                     ConnectionStatus = BluetoothConnectionStatus.Connected;
                     service.Session.SessionStatus = GattSessionStatus.Active;

@@ -146,7 +146,11 @@ namespace Windows.Devices.Bluetooth
         internal readonly string Id, Name;
         internal readonly Chip Chip;
         internal int SignalStrength;
-        internal bool Connectable, Paired;
+        /// <summary>
+        /// Null while unknown (an empty field): the property bag then holds the key with no value.
+        /// </summary>
+        internal bool? Connectable;
+        internal bool Paired;
         /// <summary>
         /// The BRSP mode characteristic's value on a chip that has one.
         /// </summary>
@@ -160,7 +164,7 @@ namespace Windows.Devices.Bluetooth
             Name = fields[1];
             Chip = Chip.ByName[fields[2]];
             SignalStrength = int.Parse(fields[3]);
-            Connectable = bool.Parse(fields[4]);
+            Connectable = fields[4].Length > 0 ? bool.Parse(fields[4]) : (bool?)null;
             Paired = bool.Parse(fields[5]);
         }
 

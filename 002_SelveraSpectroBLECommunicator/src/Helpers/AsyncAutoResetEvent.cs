@@ -56,11 +56,11 @@ namespace Selvera.Spectro.BLECommunicator.Helpers
             }
             else
             {
-                // We timed-out; remove our waiter from the list.
+                // We timed-out; remove our waiter from the list. If Set already took it off the
+                // list, the signal was handed to this waiter.
                 lock (waiters)
                 {
-                    this.waiters.Remove(tcs);
-                    return false;
+                    return !this.waiters.Remove(tcs);
                 }
             }
         }
