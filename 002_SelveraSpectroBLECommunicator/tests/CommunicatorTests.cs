@@ -56,12 +56,7 @@ namespace Selvera.Spectro.BLECommunicator.Tests
             try
             {
                 // Another client leaves the BRSP mode characteristic empty.
-                using (var device = await BluetoothLEDevice.FromIdAsync(id).AsTask())
-                {
-                    var service = (await device.GetGattServicesAsync(BluetoothCacheMode.Uncached).AsTask()).Services.Single();
-                    var mode = (await service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask()).Characteristics.Single(c => c.Uuid == BLEConfig.chipBLEGuids[BLEConfig.BLECHIP.PANASONIC].BRSP_MODE_UUID);
-                    await mode.WriteValueAsync(new byte[0].AsBuffer()).AsTask();
-                }
+                OnCharacteristic(id, BLEConfig.chipBLEGuids[BLEConfig.BLECHIP.PANASONIC].BRSP_MODE_UUID, mode => mode.WriteValueAsync(new byte[0].AsBuffer()).AsTask().Result);
                 using (var spectro = SpectroCommunicator.CreateSpectroCommunicator(Device(id)))
                 {
                     Assert.False(await spectro.ConnectAsync());

@@ -61,18 +61,25 @@ namespace Selvera.Spectro.BLECommunicator.Tests
         }
 
         /// <summary>
-        /// Reads a characteristic of a peripheral over a link of its own, as another client would.
+        /// Uses a characteristic of a peripheral over a link of its own, as another client would.
         /// </summary>
-        internal static byte[] ReadCharacteristic(string id, Guid uuid)
+        internal static T OnCharacteristic<T>(string id, Guid uuid, Func<GattCharacteristic, T> use)
         {
             using (var device = BluetoothLEDevice.FromIdAsync(id).AsTask().Result)
             {
                 var service = device.GetGattServicesAsync(BluetoothCacheMode.Uncached).AsTask().Result.Services.Single();
-                var characteristic = service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask().Result.Characteristics.Single(c => c.Uuid == uuid);
+                return use(service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached).AsTask().Result.Characteristics.Single(c => c.Uuid == uuid));
+            }
+        }
+
+        internal static byte[] ReadCharacteristic(string id, Guid uuid)
+        {
+            return OnCharacteristic(id, uuid, characteristic =>
+            {
                 byte[] value;
                 Windows.Security.Cryptography.CryptographicBuffer.CopyToByteArray(characteristic.ReadValueAsync(BluetoothCacheMode.Uncached).AsTask().Result.Value, out value);
                 return value;
-            }
+            });
         }
     }
 }
