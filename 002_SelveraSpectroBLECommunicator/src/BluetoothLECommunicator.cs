@@ -27,7 +27,7 @@ namespace Selvera.Spectro.BLECommunicator
         /// Starts with an empty delegate so the field is never null even when no subscriber is
         /// attached.
         /// </summary>
-        public event EventHandler<DataAvaialableEventArgs> ReadDataAvailable = delegate { };
+        public event EventHandler<DataAvailableEventArgs> ReadDataAvailable = delegate { };
         public event EventHandler<ConnectionStatusChangedEventArgs> DeviceConnectionStatusChanged = delegate { };
 
         /// <summary>
@@ -317,7 +317,7 @@ namespace Selvera.Spectro.BLECommunicator
             {
                 // The event carries just this push's bytes. The same bytes also stay in
                 // _readBuffer until an Execute method drains it.
-                ReadDataAvailable?.Invoke(this, new DataAvaialableEventArgs(bytes));
+                ReadDataAvailable?.Invoke(this, new DataAvailableEventArgs(bytes));
             }
         }
 

@@ -6,10 +6,10 @@ using System;
 
 namespace Selvera.Spectro.BLECommunicator
 {
-    class DataAvaialableEventArgs : EventArgs
+    class DataAvailableEventArgs : EventArgs
     {
         public byte[] Data { get; private set; }
-        public DataAvaialableEventArgs(byte[] data)
+        public DataAvailableEventArgs(byte[] data)
         {
             Data = data;
         }

@@ -16,7 +16,7 @@ namespace Selvera.Spectro.BLECommunicator
 
         Task<Tuple<bool, Byte[]>> ExecuteCommandAsync(Byte[] command, int expectedResponseLength, int readTimeout);
 
-        event EventHandler<DataAvaialableEventArgs> ReadDataAvailable;
+        event EventHandler<DataAvailableEventArgs> ReadDataAvailable;
 
         event EventHandler<ConnectionStatusChangedEventArgs> DeviceConnectionStatusChanged;
 

@@ -15,7 +15,7 @@ namespace Selvera.Spectro.BLECommunicator.UnmanagedAccess
         static ConnectionStatusChanged _connectionStatusChanged = null;
         static List<DeviceInfo> EnumeratedDevices = new List<DeviceInfo>();
         static int MaxDevicesToFound = 1;
-        static int EnmerationTimeout = 2000;
+        static int EnumerationTimeout = 2000;
         static DateTime EnumerationStartedAt = DateTime.Now;
         static AutoResetEvent enumerationComplete = new AutoResetEvent(false);
         static UnmanagedAccessEx()
@@ -30,7 +30,7 @@ namespace Selvera.Spectro.BLECommunicator.UnmanagedAccess
                     {
                         EnumeratedDevices.Add(new DeviceInfo(device.Name, device.DeviceId, device.RSSI));
                     }
-                    if(DateTime.Now.Subtract(EnumerationStartedAt) >= TimeSpan.FromMilliseconds(EnmerationTimeout))
+                    if(DateTime.Now.Subtract(EnumerationStartedAt) >= TimeSpan.FromMilliseconds(EnumerationTimeout))
                     {
                         _discovery.StopEnumeration();
                     }
@@ -60,12 +60,12 @@ namespace Selvera.Spectro.BLECommunicator.UnmanagedAccess
         public static int FindBLEDevicesEx(int expectedNumberOfDevices, int timeoutInMilliSeconds)
         {
             MaxDevicesToFound = expectedNumberOfDevices;
-            EnmerationTimeout = timeoutInMilliSeconds;
+            EnumerationTimeout = timeoutInMilliSeconds;
             EnumerationStartedAt = DateTime.Now;
 
 
             _discovery.StartEnumeration();
-            enumerationComplete.WaitOne(EnmerationTimeout);
+            enumerationComplete.WaitOne(EnumerationTimeout);
             _discovery.StopEnumeration();
 
             return EnumeratedDevices.Count();
