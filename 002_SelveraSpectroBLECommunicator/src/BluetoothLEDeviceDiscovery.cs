@@ -53,7 +53,7 @@ namespace Selvera.Spectro.BLECommunicator
         {
             this.filter = filter;
             BluetoothLEDevices = new SortedObservableCollection<DiscoveredBluetoothLEDevice>(new DiscoveredBluetoothLEDevice.RSSIComparer());
-            BluetoothLEDevices.CollectionChanged += eh;
+            BluetoothLEDevices.CollectionChanged += BluetoothLEDevices_CollectionChanged;
             unusedDevices = new List<DeviceInformation>();
 
             // The properties that DiscoveredBluetoothLEDevice reads.
@@ -116,8 +116,8 @@ namespace Selvera.Spectro.BLECommunicator
             // one.
             if (sender == deviceWatcher)
             {
-                // Under the lock, as in eh, so a late Added or Removed callback can't change the
-                // list while the snapshot is taken.
+                // Under the lock, as in BluetoothLEDevices_CollectionChanged, so a late Added or
+                // Removed callback can't change the list while the snapshot is taken.
                 BluetoothLEDevicesLock.Wait();
                 try
                 {
@@ -290,7 +290,7 @@ namespace Selvera.Spectro.BLECommunicator
         }
 
         // raise event when ever content of our devicelist is modified
-        void eh(object sender, NotifyCollectionChangedEventArgs e)
+        void BluetoothLEDevices_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // only raise enumchange event when we are enumerating!
             if (deviceWatcher.Status == DeviceWatcherStatus.Started)
