@@ -81,11 +81,11 @@ namespace Selvera.Spectro.BLECommunicator.UnmanagedAccess
                 for (int i = 0; i < numberOfLoop; i++)
                 {
                     byte[] asciiBytes = ASCIIEncoding.ASCII.GetBytes(deviceList[i].Item1.ToCharArray());
-                    int length = asciiBytes.Length < 32 ? asciiBytes.Length : 31;
+                    int length = asciiBytes.Length < Defines.ENUMERATED_DEVICE_NAME_LENGTH ? asciiBytes.Length : Defines.ENUMERATED_DEVICE_NAME_LENGTH - 1;
                     Array.Copy(asciiBytes, devices[i].DeviceName, length);
                     devices[i].DeviceName[length] = 0;//在length的部分設定0，表示字串結束
                     asciiBytes = ASCIIEncoding.ASCII.GetBytes(deviceList[i].Item2.ToCharArray());
-                    length = asciiBytes.Length < 128 ? asciiBytes.Length : 127;
+                    length = asciiBytes.Length < Defines.ENUMERATED_DEVICE_ID_LENGTH ? asciiBytes.Length : Defines.ENUMERATED_DEVICE_ID_LENGTH - 1;
                     Array.Copy(asciiBytes, devices[i].DeviceId, length);
                     devices[i].DeviceId[length] = 0;//在length的部分設定0，表示字串結束
                 }
