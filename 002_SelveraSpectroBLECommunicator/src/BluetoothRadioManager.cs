@@ -43,8 +43,7 @@ namespace Selvera.Spectro.BLECommunicator
                 if (radio.Kind == RadioKind.Bluetooth)
                 {
                     _bluetoothRadio = radio;
-                    var myRadio = radio;
-                    myRadio.StateChanged += Radio_StateChanged;
+                    radio.StateChanged += Radio_StateChanged;
                 }
             }
         }

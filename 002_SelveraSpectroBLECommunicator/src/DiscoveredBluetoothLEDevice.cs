@@ -32,7 +32,7 @@ namespace Selvera.Spectro.BLECommunicator
                 if (RssiValue.Count >= 10)
                     RssiValue.Dequeue();
                 RssiValue.Enqueue(value);
-                rssi = (int)Math.Round((Double)RssiValue.Average(), 0);
+                rssi = (int)Math.Round(RssiValue.Average(), 0);
             }
         }
 
